@@ -18,14 +18,22 @@ namespace STOPDjvu.Tests
         private static readonly string OnlineId = new string('a', 40);
         private static readonly string OfflineId = new string('b', 38) + "t1";
 
+        /// <summary>
+        /// Not the RSA variant: the file key is the MD5 of the 5 salt bytes and the hex MD5 of the key.
+        /// </summary>
+        private static byte[] EncryptedWithKey(byte[] original, string key, string id)
+        {
+            string fileKey = Md5Hex(original.Take(5).Concat(Ascii(Md5Hex(Ascii(key)))).ToArray());
+            return Layout(Salsa(original, fileKey), null, id);
+        }
+
         [Fact]
         public void KeyDecryptsFileBesideTheEncryptedOne()
         {
             byte[] original = RandomBytes(200000);
-            string fileKey = Md5Hex(original.Take(5).Concat(Ascii(Md5Hex(Ascii("secret")))).ToArray());
             using (TestBench bench = new TestBench(new JArray(Key(OnlineId, "secret", false))))
             {
-                string encrypted = bench.Write("photo.jpg.djvu", Layout(Salsa(original, fileKey), null, OnlineId));
+                string encrypted = bench.Write("photo.jpg.djvu", EncryptedWithKey(original, "secret", OnlineId));
 
                 DecryptResult result = Assert.Single(bench.Decrypter.Decrypt(new[] { bench.Folder }));
 
@@ -115,12 +123,11 @@ namespace STOPDjvu.Tests
         public void OnlyMarkedFilesWithAnIdAreTakenAndABareNameIsDecryptedInPlace()
         {
             byte[] original = RandomBytes(1000);
-            string fileKey = Md5Hex(original.Take(5).Concat(Ascii(Md5Hex(Ascii("secret")))).ToArray());
             using (TestBench bench = new TestBench(new JArray(Key(OnlineId, "secret", false))))
             {
                 bench.Write("plain.txt", RandomBytes(1000));
                 bench.Write("noid.txt.djvu", Layout(RandomBytes(1000), null, new string('-', 40)));
-                string encrypted = bench.Write(Path.Combine("sub", "name.djvu"), Layout(Salsa(original, fileKey), null, OnlineId));
+                string encrypted = bench.Write(Path.Combine("sub", "name.djvu"), EncryptedWithKey(original, "secret", OnlineId));
 
                 DecryptResult result = Assert.Single(bench.Decrypter.Decrypt(new[] { bench.Folder }));
 
@@ -134,10 +141,9 @@ namespace STOPDjvu.Tests
         public void ServerNotAnsweringFailsOnlyThatFileAndFetchedKeysStayForTheNextRun()
         {
             byte[] original = RandomBytes(1000);
-            string fileKey = Md5Hex(original.Take(5).Concat(Ascii(Md5Hex(Ascii("secret")))).ToArray());
             using (TestBench bench = new TestBench(new JArray(Key(OnlineId, "secret", false))))
             {
-                string known = bench.Write("one.jpg.djvu", Layout(Salsa(original, fileKey), null, OnlineId));
+                string known = bench.Write("one.jpg.djvu", EncryptedWithKey(original, "secret", OnlineId));
                 string unknown = bench.Write("two.jpg.djvu", Layout(RandomBytes(1000), null, OfflineId));
                 Assert.Null(Assert.Single(bench.Decrypter.Decrypt(new[] { known })).Error);
                 File.Delete(Path.Combine(bench.Folder, "one.jpg"));
