@@ -110,7 +110,7 @@ namespace STOPDjvu.Tests
 
                 var errors = bench.Decrypter.Decrypt(new[] { oldPath, offlinePath, onlinePath }).Select(r => r.Error).ToList();
 
-                string firstBytes = BitConverter.ToString(oldFile, 0, 5).Replace("-", "").ToLowerInvariant();
+                string firstBytes = Hex(oldFile.Take(5).ToArray());
                 Assert.Equal("Unable to decrypt Old Variant ID: " + OnlineId + Environment.NewLine + "First 5 bytes: " + firstBytes, errors[0]);
                 Assert.StartsWith("No key for New Variant offline ID: " + OfflineId, errors[1]);
                 Assert.StartsWith("No key for New Variant online ID: " + OnlineId, errors[2]);

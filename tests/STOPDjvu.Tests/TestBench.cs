@@ -85,8 +85,9 @@ namespace STOPDjvu.Tests
 
         public static byte[] Ascii(string text) => Encoding.ASCII.GetBytes(text);
 
-        public static string Md5Hex(byte[] data) =>
-            BitConverter.ToString(MD5.Create().ComputeHash(data)).Replace("-", "").ToLowerInvariant();
+        public static string Hex(byte[] bytes) => BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
+
+        public static string Md5Hex(byte[] data) => Hex(MD5.Create().ComputeHash(data));
 
         public static JObject Key(string id, string key, bool rsa) =>
             new JObject { ["id"] = id, ["key"] = key, ["extension"] = ".djvu", ["rsa"] = rsa };
