@@ -65,7 +65,7 @@ namespace STOPDjvu
 
         public const int ENCRYPT_LIMIT = 153600; // Only first 150KiB are actually encrypted, rest will be left intact
 
-        public string VERSION_URL = "https://decrypter.example/keys/stopdjvu/{0}";
+        public string VERSION_URL = "https://decrypter.example/keys/stopdjvu/{0}/version";
 
         public enum VERSION
         {

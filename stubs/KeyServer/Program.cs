@@ -34,7 +34,7 @@ namespace KeyServer
         }
 
         /// <summary>
-        /// /keys/stopdjvu/{id}, /keys/stopdjvu/{id}/keystreams and /keys/stopdjvu/{.extension};
+        /// /keys/stopdjvu/{id}, /keys/stopdjvu/{id}/keystreams and /keys/stopdjvu/{.extension}/version;
         /// null for anything else.
         /// </summary>
         private static JToken Answer(JObject data, string path)
@@ -45,10 +45,6 @@ namespace KeyServer
                 return null;
             }
             string name = parts[2];
-            if (parts.Length == 3 && name.StartsWith("."))
-            {
-                return data["versions"]?[name];
-            }
             if (parts.Length == 3)
             {
                 return new JArray(data["keys"].Where(k => (string)k["id"] == name));
@@ -56,6 +52,10 @@ namespace KeyServer
             if (parts.Length == 4 && parts[3] == "keystreams")
             {
                 return new JArray(data["keystreams"].Where(k => (string)k["id"] == name));
+            }
+            if (parts.Length == 4 && parts[3] == "version")
+            {
+                return data["versions"]?[name];
             }
             return null;
         }
