@@ -156,7 +156,7 @@ namespace STOPDjvu
             MalwareHelper.CheckMalware();
         }
 
-        public override void PreComputeKey(ref BaseKeyFile config)
+        public override void PreComputeKey(ref BaseKeyFile keyFile)
         {
             // Only the query lists are cleared, so fetched keys and keystreams stay cached across
             // runs.
