@@ -500,8 +500,8 @@ namespace STOPDjvu
             // bytes. The 32-character hex digest becomes the Salsa20 key.
             byte[] hash = new byte[SALT_LEN + keyBytes.Length];
             filestream.Seek(0, SeekOrigin.Begin);
-            filestream.Read(hash, 0, 5);
-            Buffer.BlockCopy(keyBytes, 0, hash, 5, keyBytes.Length);
+            filestream.Read(hash, 0, SALT_LEN);
+            Buffer.BlockCopy(keyBytes, 0, hash, SALT_LEN, keyBytes.Length);
             return MD5.Create().ComputeHash(hash).ToHexString(false);
         }
 
