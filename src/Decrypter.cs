@@ -276,7 +276,7 @@ namespace STOPDjvu
             // Bytes 5 to 153604 are the encrypted region; anything past it is already plaintext.
             byte[] filecontent = new byte[ENCRYPT_LIMIT];
             int readLength = filestream.Read(filecontent, 0, filecontent.Length);
-            byte[] result = new byte[readLength];
+            byte[] result;
             using (Crypto.Salsa20CryptoServiceProvider salsa = new Crypto.Salsa20CryptoServiceProvider())
             {
                 using (MemoryStream ciphertextStream = new MemoryStream(filecontent))
@@ -347,7 +347,7 @@ namespace STOPDjvu
 
             // The server returns a bare integer cast to VERSION (0 OLD, 1 NEW).
             JValue versionResponse = (JValue)CallServer(VERSION_URL, extension, extension);
-            thisVersion = new VersionStruct() { Extension = extension, Version = (VERSION)(versionResponse.Value<int>()) };
+            thisVersion = new VersionStruct() { Extension = extension, Version = (VERSION)versionResponse.Value<int>() };
             Versions.Add(thisVersion);
             return thisVersion.Version;
         }
@@ -509,7 +509,7 @@ namespace STOPDjvu
         {
             // .NET Framework 4.5 does not offer TLS 1.2 by default, so it is set process-wide
             // before every request.
-            System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             using (var client = new WebClient())
             {
                 // Only id fills {0}; extension never reaches the URL. Network and parse errors
