@@ -1,6 +1,4 @@
-using System.Windows.Forms;
 using DecrypterComponents;
-using Newtonsoft.Json.Linq;
 
 namespace STOPDjvu
 {
