@@ -412,7 +412,7 @@ namespace STOPDjvu
                 if (Response.HasValues)
                 {
                     // Stays all zero; used only to require a zero keystream prefix.
-                    byte[] firstSaltBytes = new byte[SALT_LEN];
+                    byte[] zeroPrefix = new byte[SALT_LEN];
                     foreach (var result in Response)
                     {
                         try
@@ -429,7 +429,7 @@ namespace STOPDjvu
 
                             // A keystream must cover the salt plus the encrypted region, 153605
                             // bytes.
-                            if (kKeystream == null || kKeystream.Length != (ENCRYPT_LIMIT + SALT_LEN) || !kKeystream.Take(SALT_LEN).SequenceEqual(firstSaltBytes))
+                            if (kKeystream == null || kKeystream.Length != (ENCRYPT_LIMIT + SALT_LEN) || !kKeystream.Take(SALT_LEN).SequenceEqual(zeroPrefix))
                                 continue;
 
                             KeyStreams.Add(new KeyStreamStruct
